@@ -32,7 +32,8 @@ namespace RedBarLive.Tests
             psi.UseShellExecute = false;
             psi.RedirectStandardOutput = true;
             psi.EnvironmentVariables["HOME"] = home;
-            // The window tests set these in this process; a child must derive its folders from HOME.
+            // The window tests set XDG_DATA_HOME in this process, and a user's XDG_CONFIG_HOME moves
+            // the desktop folder; a child must derive both from HOME.
             psi.EnvironmentVariables.Remove("XDG_DATA_HOME");
             psi.EnvironmentVariables.Remove("XDG_CONFIG_HOME");
             return Process.Start(psi);
