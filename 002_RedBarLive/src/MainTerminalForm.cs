@@ -298,10 +298,20 @@ namespace RedBarLive
             
             // GetResponse throws WebException for non-success HTTP statuses and for timeouts. Each
             // caller's catch turns these into a log line.
-            using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
-            using (StreamReader reader = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
+            try
             {
-                return js.Deserialize<Dictionary<string, object>>(reader.ReadToEnd());
+                using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
+                using (StreamReader reader = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
+                {
+                    return js.Deserialize<Dictionary<string, object>>(reader.ReadToEnd());
+                }
+            }
+            catch (WebException ex)
+            {
+                // An error status carries its response, which holds a pooled connection until it
+                // is closed.
+                if (ex.Response != null) ex.Response.Close();
+                throw;
             }
         }
 
@@ -322,11 +332,21 @@ namespace RedBarLive
                 req.Headers["Authorization"] = "Bearer " + sessionToken;
             }
             
-            using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
-            using (StreamReader reader = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
+            try
             {
-                JavaScriptSerializer js = new JavaScriptSerializer();
-                return js.Deserialize<Dictionary<string, object>>(reader.ReadToEnd());
+                using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
+                using (StreamReader reader = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
+                {
+                    JavaScriptSerializer js = new JavaScriptSerializer();
+                    return js.Deserialize<Dictionary<string, object>>(reader.ReadToEnd());
+                }
+            }
+            catch (WebException ex)
+            {
+                // As in ApiPostJson, the error response is closed so that polls keep a free
+                // connection.
+                if (ex.Response != null) ex.Response.Close();
+                throw;
             }
         }
 
@@ -407,10 +427,10 @@ namespace RedBarLive
                     bool hasData = bFunds != null && bFunds.ContainsKey("data_available") && Convert.ToBoolean(bFunds["data_available"]);
                     string bName = bFunds != null && bFunds.ContainsKey("broker_name") ? Convert.ToString(bFunds["broker_name"]) : "DISCONNECTED";
                     
-                    // This is the baseline broker text. A recognised runtime state below overrides
-                    // it. Its colour is never reset here, so the colour from the last override
-                    // remains.
+                    // This is the baseline broker text, in the card's starting white. A recognised
+                    // runtime state below overrides both.
                     lblBrokerValue.Text = hasData ? bName.ToUpper() + " (READY)" : "NOT CONNECTED";
+                    lblBrokerValue.ForeColor = Color.White;
 
                     // Read runtime Dhan connection state
                     if (res.ContainsKey("brokers"))
@@ -540,9 +560,9 @@ namespace RedBarLive
                 // The node id is "desktop-" plus the signed-in username, for example
                 // "desktop-alex". Before any login it is "desktop-user".
                 req["node_id"] = "desktop-" + (string.IsNullOrEmpty(currentUsername) ? "user" : currentUsername);
-                // broker_reconciled is always sent as true. This client does no reconciliation of
-                // its own before the call.
-                req["broker_reconciled"] = true;
+                // broker_reconciled is sent as false because this client does no reconciliation of
+                // its own before the call. Reconciling is left to the server.
+                req["broker_reconciled"] = false;
                 Dictionary<string, object> res = ApiPostJson("/api/lease/takeover", req);
                 // A reply without "ok" is logged as ok=False.
                 AppendLog("🖥️ Standby Failover Takeover result: ok=" + Convert.ToString(res.ContainsKey("ok") ? res["ok"] : false));
@@ -586,12 +606,19 @@ namespace RedBarLive
             }
             catch
             {
-                // The fallback opens the URL with the default handler. Its own exceptions are not
-                // caught here.
-                System.Diagnostics.ProcessStartInfo psi = new System.Diagnostics.ProcessStartInfo();
-                psi.FileName = url;
-                psi.UseShellExecute = true;
-                System.Diagnostics.Process.Start(psi);
+                // The fallback opens the URL with the default handler. If that fails too, it is
+                // logged as the Dhan Setup button does.
+                try
+                {
+                    System.Diagnostics.ProcessStartInfo psi = new System.Diagnostics.ProcessStartInfo();
+                    psi.FileName = url;
+                    psi.UseShellExecute = true;
+                    System.Diagnostics.Process.Start(psi);
+                }
+                catch (Exception ex)
+                {
+                    AppendLog("Could not open browser: " + ex.Message);
+                }
             }
         }
     }

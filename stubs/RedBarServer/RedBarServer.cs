@@ -134,7 +134,9 @@ namespace RedBarServer
             }
             else if (method == "POST" && path == "/api/lease/takeover")
             {
-                bool reconciled = body.ContainsKey("broker_reconciled") && Convert.ToBoolean(body["broker_reconciled"]);
+                // A node that has not reconciled the broker positions itself leaves it to the
+                // server, which can reconcile them only while the account's broker is connected.
+                bool reconciled = (body.ContainsKey("broker_reconciled") && Convert.ToBoolean(body["broker_reconciled"])) || a.DhanState == "CONNECTED";
                 if (reconciled)
                 {
                     // A new owner gets a higher fencing token, so anything the old owner still

@@ -199,8 +199,14 @@ namespace RedBarLive.Tests
         }
 
         [Fact]
-        public void TakeoverMovesTheLeaseToThisDesktop()
+        public void TakeoverMovesTheLeaseOnlyWhenTheBrokerCanBeReconciled()
         {
+            // Jordan's broker needs a reconnect, so nobody has reconciled its positions.
+            MainTerminalForm refused = LoginAs(url, "jordan", "jordan-live-2025");
+            Click(refused, "Standby Failover Takeover");
+            Assert.Contains("Standby Failover Takeover result: ok=False", Text(refused, "txtLogConsole"));
+            Assert.StartsWith("Lease Owner: cloud-vm-worker (Fencing #1)", Text(refused, "lblLeaseBadge"));
+
             MainTerminalForm form = LoginAs(url, "alex", AlexPassword);
 
             Click(form, "Standby Failover Takeover");
