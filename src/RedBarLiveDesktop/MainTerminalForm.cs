@@ -43,7 +43,7 @@ namespace RedBarLive
 
         public MainTerminalForm()
         {
-            this.Text = "RED BAR LIVE — Windows Desktop Trading Terminal (v2.5.0-RED-BAR-FINAL)";
+            this.Text = "RED BAR LIVE — Windows Desktop Trading Terminal (" + DesktopProgram.STRATEGY_VERSION + ")";
             this.Size = new Size(1060, 720);
             this.MinimumSize = new Size(960, 640);
             this.StartPosition = FormStartPosition.CenterScreen;
@@ -89,7 +89,7 @@ namespace RedBarLive
             lblTitle.Location = new Point(16, 10);
 
             lblVersionBadge = new Label();
-            lblVersionBadge.Text = "Strategy: v2.5.0-RED-BAR-FINAL | LIVE-ONLY";
+            lblVersionBadge.Text = "Strategy: " + DesktopProgram.STRATEGY_VERSION + " | LIVE-ONLY";
             lblVersionBadge.Font = new Font("Segoe UI", 8.5F, FontStyle.Bold);
             lblVersionBadge.ForeColor = Color.FromArgb(16, 185, 129);
             lblVersionBadge.AutoSize = true;
@@ -205,7 +205,7 @@ namespace RedBarLive
             txtLogConsole.BorderStyle = BorderStyle.FixedSingle;
             this.Controls.Add(txtLogConsole);
 
-            AppendLog("⚡ RED BAR LIVE Windows Desktop Terminal (v2.5.0-RED-BAR-FINAL) initialized.");
+            AppendLog("⚡ RED BAR LIVE Windows Desktop Terminal (" + DesktopProgram.STRATEGY_VERSION + ") initialized.");
             AppendLog("🛡️ Safety Policy: Live trading is STOPPED by default. Sequence required: Broker Connected -> Authorize Live -> START.");
         }
 
@@ -276,7 +276,7 @@ namespace RedBarLive
             // response.
             req.Timeout = 6000;
             req.Headers["X-Requested-With"] = "dashboard";
-            req.Headers["X-Desktop-Strategy-Version"] = "v2.5.0-RED-BAR-FINAL";
+            req.Headers["X-Desktop-Strategy-Version"] = DesktopProgram.STRATEGY_VERSION;
             
             // The bearer header is sent whenever a token is held, including on a login request
             // made while an older token is still stored.
@@ -325,7 +325,7 @@ namespace RedBarLive
             req.Method = "GET";
             req.Timeout = 5000;
             req.Headers["X-Requested-With"] = "dashboard";
-            req.Headers["X-Desktop-Strategy-Version"] = "v2.5.0-RED-BAR-FINAL";
+            req.Headers["X-Desktop-Strategy-Version"] = DesktopProgram.STRATEGY_VERSION;
             
             if (!string.IsNullOrEmpty(sessionToken))
             {
