@@ -370,13 +370,13 @@ namespace RedBarLive
                     this.sessionToken = Convert.ToString(userObj["session_token"]);
                     this.currentUsername = Convert.ToString(userObj["username"]);
 
-                    Dictionary<string, object> ss = new Dictionary<string, object>();
-                    ss["server_url"] = txtServerUrl.Text.Trim();
-                    ss["username"] = this.currentUsername;
-                    ss["session_token"] = this.sessionToken;
+                    Dictionary<string, object> session = new Dictionary<string, object>();
+                    session["server_url"] = txtServerUrl.Text.Trim();
+                    session["username"] = this.currentUsername;
+                    session["session_token"] = this.sessionToken;
                     // The session file stores the server URL, username and bearer token, never the
                     // password. The password box is cleared straight after saving.
-                    DesktopProgram.SaveSession(ss);
+                    DesktopProgram.SaveSession(session);
                     txtPassword.Text = "";
 
                     AppendLog("✅ Authenticated as " + Convert.ToString(userObj["full_name"]) + " (" + this.currentUsername + ").");
